@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -12,12 +13,12 @@ namespace IxriTia.WebView2 {
         /// </summary>
         public static IReadOnlyDictionary<string, byte[]> LoadSite() {
             Assembly assembly = typeof(BuildPins).Assembly;
-            return assembly.GetManifestResourceNames().Where(name => name.StartsWith(Prefix, System.StringComparison.Ordinal)).ToDictionary(
+            return assembly.GetManifestResourceNames().Where(name => name.StartsWith(Prefix, StringComparison.Ordinal)).ToDictionary(
                 name => name.Substring(Prefix.Length), name => {
                     using (Stream stream = assembly.GetManifestResourceStream(name)) using (MemoryStream copy = new MemoryStream()) {
                         stream.CopyTo(copy); return copy.ToArray();
                     }
-                }, System.StringComparer.Ordinal);
+                }, StringComparer.Ordinal);
         }
     }
 }
