@@ -18,7 +18,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32.SafeHandles;
 
 static class OwnerHost {
-    static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 1_500_000, RecursionLimit = 32 };
+    static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = Limit, RecursionLimit = 32 };
     static readonly IntPtr In = new IntPtr(-10), Out = new IntPtr(-11);
     const int Limit = 1_500_000;
 
