@@ -79,8 +79,8 @@ static class OwnerHost {
     static async Task Run(IntPtr window) {
         // Frames are read on the thread pool so the message loop keeps running while stdin blocks.
         IDictionary<string, object> top = Dict(await Task.Run((Func<object>)ReadFrame), "job", "request");
-        long queryHandle = Convert.ToInt64(top["job"]); Check(queryHandle > 0);
-        using (SafeFileHandle job = new SafeFileHandle(new IntPtr(queryHandle), true)) {
+        long jobHandle = Convert.ToInt64(top["job"]); Check(jobHandle > 0);
+        using (SafeFileHandle job = new SafeFileHandle(new IntPtr(jobHandle), true)) {
             // The received handle value must name a job that already contains this process.
             InJob(GetCurrentProcess(), job);
             IDictionary<string, object> frame = Dict(top["request"], "method", "profile", "port", "args");
