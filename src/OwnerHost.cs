@@ -207,7 +207,7 @@ static class OwnerHost {
     sealed class EnrollmentBrowser : IDisposable {
         readonly SiteResources site; readonly string url; readonly TaskCompletionSource<bool> ready = Signal<bool>(), exited = Signal<bool>();
         CoreWebView2Controller controller; CoreWebView2 core; TaskCompletionSource<object> pending;
-        bool navigated, denied, held; int sequence;
+        bool navigated, denied, refused; int sequence;
         public string RuntimeVersion { get; private set; }
         public EnrollmentBrowser(SiteResources site, string origin) { this.site = site; url = new Uri(origin + "/").AbsoluteUri; }
         /// <summary>
@@ -224,7 +224,7 @@ static class OwnerHost {
         /// <summary>
         /// Latches a refusal and fails any outstanding wait at once instead of letting it time out.
         /// </summary>
-        void Hold() { held = true; ready.TrySetException(new InvalidOperationException("owner_webview2_refused")); pending?.TrySetException(new InvalidOperationException("owner_webview2_refused")); }
+        void Refuse() { refused = true; ready.TrySetException(new InvalidOperationException("owner_webview2_refused")); pending?.TrySetException(new InvalidOperationException("owner_webview2_refused")); }
         public async Task Start(IntPtr window, string executable, string browserDirectory, SafeFileHandle job) {
             CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions(null, null, null, false) {
                 ExclusiveUserDataFolderAccess = true, AdditionalBrowserArguments = "--disable-background-networking"
@@ -243,14 +243,14 @@ static class OwnerHost {
             settings.AreDefaultScriptDialogsEnabled = false; settings.AreDefaultContextMenusEnabled = false; settings.IsWebMessageEnabled = true;
             // Exactly one navigation is allowed, to the exact start URL; any later one, including
             // a reload, is cancelled and latches a refusal.
-            core.NavigationStarting += (s, e) => { if (navigated || e.Uri != url) { e.Cancel = true; Hold(); } else navigated = true; };
-            core.FrameNavigationStarting += (s, e) => { e.Cancel = true; Hold(); };
-            core.NewWindowRequested += (s, e) => { e.Handled = true; Hold(); };
+            core.NavigationStarting += (s, e) => { if (navigated || e.Uri != url) { e.Cancel = true; Refuse(); } else navigated = true; };
+            core.FrameNavigationStarting += (s, e) => { e.Cancel = true; Refuse(); };
+            core.NewWindowRequested += (s, e) => { e.Handled = true; Refuse(); };
             core.PermissionRequested += (s, e) => e.State = CoreWebView2PermissionState.Deny;
-            core.DownloadStarting += (s, e) => { e.Cancel = true; Hold(); };
+            core.DownloadStarting += (s, e) => { e.Cancel = true; Refuse(); };
             core.BasicAuthenticationRequested += (s, e) => e.Cancel = true;
             core.ClientCertificateRequested += (s, e) => { e.Cancel = true; e.Handled = true; };
-            core.ProcessFailed += (s, e) => Hold();
+            core.ProcessFailed += (s, e) => Refuse();
             core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
             core.WebResourceRequested += (s, e) => {
                 byte[] body; string contentType; bool ok = site.TryRead(e.Request.Method, e.Request.Uri, out body, out contentType);
@@ -261,14 +261,14 @@ static class OwnerHost {
                     ok ? 200 : 403, ok ? "OK" : "Forbidden",
                     "Cache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nContent-Security-Policy: default-src 'none'; script-src 'self' 'wasm-unsafe-eval'; connect-src 'self'; base-uri 'none'; form-action 'none'; frame-ancestors 'none'; worker-src 'none'; frame-src 'none'\r\n" +
                     "Referrer-Policy: no-referrer\r\nContent-Type: " + (contentType ?? "text/plain"));
-                if (!ok) Hold();
+                if (!ok) Refuse();
             };
             core.WebMessageReceived += (s, e) => {
                 try {
                     string text = e.WebMessageAsJson;
                     // Accepted only from the exact start URL, after navigation and before any
                     // refusal.
-                    Check(e.Source == url && core.Source == url && navigated && !held && text.Length <= Limit);
+                    Check(e.Source == url && core.Source == url && navigated && !refused && text.Length <= Limit);
                     // The first message must be the ready handshake. After that, each message must
                     // answer the current call id with ok true; anything else latches a refusal.
                     if (!ready.Task.IsCompleted) {
@@ -279,7 +279,7 @@ static class OwnerHost {
                         Check(pending != null && Equals(response["id"], sequence) && Equals(response["ok"], true) &&
                             pending.TrySetResult(response["result"]));
                     }
-                } catch (Exception) { Hold(); }
+                } catch (Exception) { Refuse(); }
             };
             core.Navigate(url);
             Check(await Within(ready.Task, 15000));
@@ -303,7 +303,7 @@ static class OwnerHost {
             Check(Equals(await Call("close", new Dictionary<string, object>()), true));
             Dispose(); Check(await Within(exited.Task, 15000)); AssertNoDeniedRequests();
         }
-        public void AssertNoDeniedRequests() { Check(!held && !denied); }
+        public void AssertNoDeniedRequests() { Check(!refused && !denied); }
         /// <summary>
         /// Safe to call repeatedly.
         /// </summary>
