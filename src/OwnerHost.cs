@@ -78,7 +78,7 @@ static class OwnerHost {
     static void InJob(IntPtr process, SafeFileHandle job) { bool member; Check(IsProcessInJob(process, job.DangerousGetHandle(), out member) && member); }
     static async Task Run(IntPtr window) {
         // Frames are read on the thread pool so the message loop keeps running while stdin blocks.
-        IDictionary<string, object> top = Dict(await Task.Run((Func<object>)ReadFrame), "job", "request");
+        IDictionary<string, object> top = Dict(await Task.Run(ReadFrame), "job", "request");
         long jobHandle = Convert.ToInt64(top["job"]); Check(jobHandle > 0);
         using (SafeFileHandle job = new SafeFileHandle(new IntPtr(jobHandle), true)) {
             // The received handle value must name a job that already contains this process.
@@ -162,7 +162,7 @@ static class OwnerHost {
                     Reply(new { binding, origin, port, profile, runtime_version = browser.RuntimeVersion, sdk_version = sdkVersion, external = 0 });
 
                     for (;;) {
-                        IDictionary<string, object> request = await Task.Run((Func<object>)ReadFrame) as IDictionary<string, object>;
+                        IDictionary<string, object> request = await Task.Run(ReadFrame) as IDictionary<string, object>;
                         Check(request != null);
                         // Close must carry no other key; the browser is shut down before the reply
                         // is written.
