@@ -155,9 +155,9 @@ static class OwnerHost {
                     string[] names = rawNames == null ? null : rawNames.Cast<object>().OfType<string>().ToArray();
                     // The count comparison rejects any non-string entry that OfType dropped. For
                     // store "s1", "s1-application-journal" must be present.
-                    Check(names != null && names.Length >= 2 && names.Length <= 64 && names.Length == ((IList)binding["database_names"]).Count &&
+                    Check(names != null && names.Length >= 2 && names.Length <= 64 && names.Length == rawNames.Count &&
                         names.All(name => name.Length > 0 && name.Length <= 512) && names.Distinct(StringComparer.Ordinal).Count() == names.Length &&
-                        names.Contains((id["store"] + "-application-journal")));
+                        names.Contains(id["store"] + "-application-journal"));
                     browser.AssertNoDeniedRequests();
                     Reply(new { binding, origin, port, profile, runtime_version = browser.RuntimeVersion, sdk_version = sdkVersion, external = 0 });
 
