@@ -67,7 +67,7 @@ static class OwnerHost {
         StringBuilder text = new StringBuilder();
         for (;;) {
             // End of input and CR are refused; a frame ends at a bare LF.
-            int c = Console.In.Read(); Check(c >= 0 && c != 13);
+            int c = Console.In.Read(); Check(c >= 0 && c != '\r');
             if (c == '\n') break;
             // The length is checked before each append, so a frame holds at most Limit characters.
             Check(text.Length < Limit); text.Append((char)c);
