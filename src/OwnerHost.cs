@@ -94,7 +94,7 @@ static class OwnerHost {
             // Enroll requires a null binding, otherwise the mode must be resume. The account must
             // be a GUID already in lowercase "D" form, because the round-tripped string has to
             // match exactly.
-            Check(((enroll || Equals(args["mode"], "resume")) && enroll ? args["binding"] == null : Equals(args["mode"], "resume")) &&
+            Check((enroll ? args["binding"] == null : Equals(args["mode"], "resume")) &&
                 unlock != null && Regex.IsMatch(unlock, @"\A[\x21-\x7e]{16,512}\z") && !unlock.StartsWith("key_", StringComparison.Ordinal) &&
                 Guid.TryParseExact(id["account"] as string, "D", out account) && Equals(id["account"], account.ToString("D")) &&
                 Equals(id["user"], "@" + id["account"] + ":ixritia.local.invalid") &&
